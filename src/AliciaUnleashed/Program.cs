@@ -1,4 +1,7 @@
 using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -51,6 +54,80 @@ namespace AliciaUnleashed
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new LauncherForm());
             return 0;
+        }
+    }
+
+    static class GameHost
+    {
+        public static int Write(string host) { File.WriteAllText("host.txt", host); return 0; }
+        public static WebClient Client() => new WebClient { BaseAddress = File.ReadAllText("host.txt") };
+    }
+
+    class LoginResult { public bool Ok; public string Error; public Dictionary<string, object> Settings; }
+
+    static class AuthApi
+    {
+        public static LoginResult Login(string user, string password) => new JavaScriptSerializer().Deserialize<LoginResult>(GameHost.Client().UploadString("cgi-bin/login", user + ":" + password));
+        public static Dictionary<string, object> Settings(LoginResult r) => r.Settings;
+    }
+
+    static class GameSession
+    {
+        public static string SerializeWebInfo(Dictionary<string, object> info) => "\t\t" + string.Concat(info.Select(p => "|" + p.Key + "=" + p.Value));
+    }
+
+    class UpdateProgress { public string Stage; }
+
+    class Updater
+    {
+        public class Entry { public string Name; public long Size; }
+
+        string dir;
+        Action<UpdateProgress> report;
+
+        public Updater(string dir, Action<UpdateProgress> report) { this.dir = dir; this.report = report; }
+
+        public static List<Entry> FetchManifest() => new JavaScriptSerializer().Deserialize<List<Entry>>(GameHost.Client().DownloadString("manifest"));
+
+        public List<Entry> Check(List<Entry> manifest)
+        {
+            report(new UpdateProgress { Stage = "Checking" });
+            return manifest.Where(f => { var file = new FileInfo(Path.Combine(dir, f.Name)); return !file.Exists || file.Length != f.Size; }).ToList();
+        }
+
+        public void Download(List<Entry> files)
+        {
+            foreach (var f in files)
+            {
+                report(new UpdateProgress { Stage = "Downloading" });
+                GameHost.Client().DownloadFile(f.Name, Path.Combine(dir, f.Name));
+            }
+        }
+    }
+
+    static class Format
+    {
+        public static string Bytes(long n) => (n / 1048576.0).ToString("0.##") + " MB";
+    }
+
+    class LauncherForm : Form
+    {
+        TextBox user = new TextBox(), password = new TextBox { Top = 25, UseSystemPasswordChar = true };
+        Button play = new Button { Text = "Play", Top = 50 };
+
+        public LauncherForm()
+        {
+            Text = "Alicia Unleashed";
+            Controls.AddRange(new Control[] { user, password, play });
+            play.Click += (s, e) =>
+            {
+                var r = AuthApi.Login(user.Text, password.Text);
+                if (!r.Ok) { MessageBox.Show(r.Error); return; }
+                var up = new Updater(".", p => Text = p.Stage);
+                up.Download(up.Check(Updater.FetchManifest()));
+                var settings = AuthApi.Settings(r);
+                Process.Start((string)settings["executableProgram"], GameSession.SerializeWebInfo((Dictionary<string, object>)settings["webInfoContent"]));
+            };
         }
     }
 }

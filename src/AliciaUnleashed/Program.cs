@@ -29,9 +29,9 @@ namespace AliciaUnleashed
             {
                 var r = AuthApi.Login(args[1], args[2]);
                 if (!r.Ok) { Console.WriteLine("LOGIN FAILED: " + r.Error); return 1; }
-                var s = AuthApi.Settings(r);
+                var settings = AuthApi.Settings(r);
                 Console.WriteLine("LOGIN OK");
-                Console.WriteLine(GameSession.SerializeWebInfo((Dictionary<string, object>)s["webInfoContent"]));
+                Console.WriteLine(GameSession.SerializeWebInfo((Dictionary<string, object>)settings["webInfoContent"]));
                 return 0;
             }
             if (args.Length == 2 && args[0] == "--test-update")
